@@ -1,0 +1,81 @@
+using HandyControl.Controls;
+using Microsoft.Toolkit.Mvvm.ComponentModel;
+using Microsoft.Toolkit.Mvvm.Input;
+using Selveza.Model.Core;
+using Selveza.Service;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Selveza.ViewModel.Core
+{
+    public class SpeedTestDialogViewModel : ObservableObject
+    {
+        private OptimizedObservableCollection<SpeedTestTask> _Items;
+        public OptimizedObservableCollection<SpeedTestTask> Items
+        {
+            get => _Items;
+            set => SetProperty(ref _Items, value);
+        }
+        private int _Size;
+        public int Size
+        {
+            get => _Size;
+            set => SetProperty(ref _Size, value);
+        }
+        public List<int> Sizes { get; private set; }
+        private int _Time;
+        public int Time
+        {
+            get => _Time;
+            set => SetProperty(ref _Time, value);
+        }
+        public List<int> Times { get; private set; }
+        private bool _Enabled;
+        public bool Enabled
+        {
+            get => _Enabled;
+            set => SetProperty(ref _Enabled, value);
+        }
+        public SemaphoreSlim Semaphore { get; private set; }
+        private CancellationTokenSource CTS;
+        public AsyncRelayCommand StartCommand => new(Start);
+        /// <summary>
+        /// Tests the checked items one at a time, checking for cancellation before and after each
+        /// test so Cancel stops after the current item.
+        /// </summary>
+        public async Task Start()
+        {
+            Enabled = true;
+            CTS = new();
+            foreach (var item in Items.Where(x => x.Checked))
+            {
+                if (CTS.IsCancellationRequested)
+                {
+                    break;
+                }
+                await item.Start(Time, Size, CTS.Token);
+                if (CTS.IsCancellationRequested)
+                {
+                    break;
+                }
+            }
+            Enabled = false;
+        }
+        public AsyncRelayCommand CancelCommand => new(Cancel);
+        private async Task Cancel()
+        {
+            CTS?.Cancel();
+        }
+        public AsyncRelayCommand CloseCommand => new(Close);
+        public async Task Close()
+        {
+            // Cancels any running test before releasing the semaphore that SpeedTest in
+            // ConfigViewModel waits on to close the dialog.
+            Cancel();
+            Semaphore.Release();
+        }
+    }
+}
