@@ -1,5 +1,5 @@
 using HandyControl.Controls;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Selveza.Service;
 using Newtonsoft.Json;
 using System.Threading.Tasks;

@@ -13,7 +13,7 @@ using HttpClient = System.Net.Http.HttpClient;
 
 namespace Selveza.Model
 {
-    public class Download : Microsoft.Toolkit.Mvvm.ComponentModel.ObservableObject
+    public class Download : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
         private long _TempSize;
         private long _TotalSize;

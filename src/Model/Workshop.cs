@@ -1,5 +1,5 @@
 using Gameloop.Vdf.Linq;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Selveza.Model.Steam;
 using Selveza.Service;
 using Selveza.ViewModel;

@@ -1,5 +1,5 @@
 using AutoUpdaterDotNET;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.Model.Core;
 using Selveza.View.Core;
 using Selveza.ViewModel;
@@ -43,7 +43,7 @@ namespace Selveza.Service
             MainViewModel.Info("正在获取配置文件");
             try
             {
-                var uri = new Uri("https://app.selveza.example/");
+                var uri = new Uri(Properties.Settings.Default.AppUrl);
                 Client = HttpService.GetClient(uri, false, 10);
                 // A false result (non-success status or null config) also falls through to the
                 // fallback address, not only exceptions.
@@ -59,7 +59,7 @@ namespace Selveza.Service
             MainViewModel.Info("正在获取备用文件");
             try
             {
-                var uri = new Uri("https://app2.selveza.example/");
+                var uri = new Uri(Properties.Settings.Default.AppUrl2);
                 Client = HttpService.GetClient(uri, false, 10);
                 if (await FetchOne(uri))
                 {

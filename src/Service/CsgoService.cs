@@ -1,9 +1,11 @@
 #pragma warning disable CA1416
 using Gameloop.Vdf;
 using Gameloop.Vdf.Linq;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.Model.Core;
 using Selveza.Model.Csgo;
+using Selveza.View;
+using Selveza.ViewModel;
 using Selveza.ViewModel.Csgo;
 using Selveza.View.Csgo;
 using HandyControl.Controls;

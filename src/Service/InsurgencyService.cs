@@ -1,9 +1,11 @@
 #pragma warning disable CA1416
 using Gameloop.Vdf;
 using Gameloop.Vdf.Linq;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.Model.Core;
 using Selveza.Model.Insurgency;
+using Selveza.View;
+using Selveza.ViewModel;
 using Selveza.ViewModel.Insurgency;
 using Selveza.View.Insurgency;
 using HandyControl.Controls;

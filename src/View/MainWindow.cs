@@ -1,5 +1,5 @@
 using HandyControl.Controls;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.Service;
 using Selveza.ViewModel;
 using System;

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.ViewModel;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -1,9 +1,8 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using HandyControl.Controls;
 using HandyControl.Data;
 using Selveza.Model.Core;
-using Selveza.Resource;
 using Selveza.Service;
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using HandyControl.Controls;
 using HandyControl.Data;
 using Microsoft.Win32;

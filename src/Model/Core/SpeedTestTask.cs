@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Selveza.Service;
 using Selveza.ViewModel;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Selveza.Model.Core
 {
@@ -163,7 +163,7 @@ namespace Selveza.Model.Core
                             stopwatch.Stop();
 
                             Message = "测速完成";
-                            Average = position / stopwatch.ElapsedMilliseconds / 1000 / 1000;
+                            Average = position / 1000d / stopwatch.ElapsedMilliseconds;
 
                             return;
                         }

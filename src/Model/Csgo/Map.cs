@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Selveza.Service;
 using Newtonsoft.Json;
 
@@ -77,7 +77,7 @@ namespace Selveza.Model.Csgo
         public int Type
         {
             get => _Type;
-            set => SetProperty(ref _Type, value, "FlagInfo");
+            set => SetProperty(ref _Type, value, "TypeInfo");
         }
         /// <summary>
         /// Any index outside Types, including negative values, falls back to Types[0], so the

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Selveza.Service;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -11,10 +11,10 @@ using Gameloop.Vdf;
 using Gameloop.Vdf.Linq;
 using HandyControl.Controls;
 using HandyControl.Tools.Extension;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.Messaging;
-using Microsoft.Toolkit.Mvvm.Messaging.Messages;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 using Selveza.Service;
 using Selveza.ViewModel;
 using Selveza.ViewModel.Core;
@@ -510,14 +510,14 @@ namespace Selveza.Model.Insurgency
         }
 
         /// <summary>
-        /// With no usable process it looks up "csgo" by name; returns false only when none is
-        /// found. If the window is already in front, nothing is changed.
+        /// With no usable process it looks up the one whose name starts with "insurgency"; returns
+        /// false only when none is found. If the window is already in front, nothing is changed.
         /// </summary>
         public bool OnFocus(Process process = null)
         {
             if (process is null || process.HasExited)
             {
-                process = Process.GetProcessesByName("csgo").FirstOrDefault();
+                process = Process.GetProcesses().FirstOrDefault(x => x.ProcessName.StartsWith("insurgency", StringComparison.CurrentCultureIgnoreCase));
                 if (process is null)
                 {
                     return false;

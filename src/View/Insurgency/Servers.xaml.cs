@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Selveza.Model;
 using Selveza.Model.Insurgency;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.ViewModel.Insurgency;
 
 namespace Selveza.View.Insurgency

@@ -1,6 +1,6 @@
 using HandyControl.Controls;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Selveza.Model;
 using Selveza.Model.Core;

@@ -1,6 +1,6 @@
 using HandyControl.Controls;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Selveza.Model.Core;
 using Selveza.Service;
 using System;
@@ -41,6 +41,19 @@ namespace Selveza.ViewModel.Core
         }
         public SemaphoreSlim Semaphore { get; private set; }
         private CancellationTokenSource CTS;
+        /// <summary>
+        /// One task per node of the remote config; Sizes are the MB sizes a node serves at
+        /// /speedtest/&lt;n&gt;, Times the seconds one test may run.
+        /// </summary>
+        public SpeedTestDialogViewModel()
+        {
+            Items = new(NodeService.Config.Nodes.Select(x => new SpeedTestTask(x)));
+            Sizes = new() { 10, 50, 100 };
+            Size = Sizes[0];
+            Times = new() { 5, 10, 30 };
+            Time = Times[1];
+            Semaphore = new SemaphoreSlim(0);
+        }
         public AsyncRelayCommand StartCommand => new(Start);
         /// <summary>
         /// Tests the checked items one at a time, checking for cancellation before and after each

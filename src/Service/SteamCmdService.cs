@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Selveza.Service
+{
+    /// <summary>
+    /// Where the workshop downloader (steamcmd) lives: a "steamcmd" folder beside the app.
+    /// </summary>
+    internal class SteamCmdService
+    {
+        /// <summary>
+        /// Reading it creates the folder.
+        /// </summary>
+        public static string FullPath => Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "steamcmd")).FullName;
+
+        public static string FilePath => Path.Combine(FullPath, "steamcmd.exe");
+
+        /// <summary>
+        /// Ends the running steamcmd processes started from this folder; others, and errors, are
+        /// left alone.
+        /// </summary>
+        public static void KillAll()
+        {
+            var filePath = FilePath;
+            foreach (var process in Process.GetProcessesByName("steamcmd"))
+            {
+                try
+                {
+                    if (string.Equals(process.MainModule.FileName, filePath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        process.Kill();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    process.Dispose();
+                }
+            }
+        }
+    }
+}
