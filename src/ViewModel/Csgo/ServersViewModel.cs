@@ -1,91 +1,19 @@
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using CommunityToolkit.Mvvm.Input;
 using Selveza.Model.Csgo;
-using System;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Selveza.ViewModel.Csgo
 {
     /// <summary>
-    /// The server list of app 730, filled by ServerService; its contents are refreshed by A2S
-    /// query on F5, from the context menu and every Refresh seconds of the game's settings.
+    /// The server list of app 730.
     /// </summary>
-    public class ServersViewModel : ObservableObject
+    public class ServersViewModel : BaseServersViewModel<Server>
     {
-        public OptimizedObservableCollection<Server> Servers { get; } = new();
+        private static ConfigViewModel Config => Ioc.Default.GetService<ConfigViewModel>();
 
-        private Server _Server;
-        public Server Server
+        protected override int Period => Config.Refresh;
+
+        public ServersViewModel() : base(Config)
         {
-            get => _Server;
-            set => SetProperty(ref _Server, value);
-        }
-
-        private bool _HasRow;
-        /// <summary>
-        /// Set by the view before the context menu opens; the row commands are enabled by it.
-        /// </summary>
-        public bool HasRow
-        {
-            get => _HasRow;
-            set
-            {
-                SetProperty(ref _HasRow, value);
-                ConnectCommand.NotifyCanExecuteChanged();
-                RefreshCommand.NotifyCanExecuteChanged();
-            }
-        }
-
-        public AsyncRelayCommand ConnectCommand { get; }
-        public AsyncRelayCommand RefreshCommand { get; }
-        public AsyncRelayCommand RefreshAllCommand { get; }
-
-        private readonly ConfigViewModel Config = Ioc.Default.GetService<ConfigViewModel>();
-        private readonly Timer Timer;
-
-        public ServersViewModel()
-        {
-            ConnectCommand = new(() => Server.Connect(), () => HasRow);
-            RefreshCommand = new(() => Server.Refresh(), () => HasRow);
-            RefreshAllCommand = new(() => Refresh(null));
-            Timer = new Timer(Tick, null, Due, Timeout.Infinite);
-            // A changed setting applies at once, also when the periodic refresh was off.
-            Config.PropertyChanged += (s, e) =>
-            {
-                if (e.PropertyName == nameof(ConfigViewModel.Refresh))
-                {
-                    Timer.Change(Due, Timeout.Infinite);
-                }
-            };
-        }
-
-        /// <summary>
-        /// Milliseconds to the next periodic refresh, read from the setting each time; a period of
-        /// 0 or less turns it off.
-        /// </summary>
-        internal int Due => Config.Refresh > 0 ? Config.Refresh * 1000 : Timeout.Infinite;
-
-        private async void Tick(object state)
-        {
-            try
-            {
-                await Refresh(state);
-            }
-            catch (Exception)
-            {
-            }
-            Timer.Change(Due, Timeout.Infinite);
-        }
-
-        /// <summary>
-        /// Queries every server of the list at once.
-        /// </summary>
-        public Task Refresh(object state)
-        {
-            return Task.WhenAll(Servers.ToList().Select(x => x.Refresh()));
         }
     }
 }
