@@ -17,27 +17,18 @@ namespace Selveza.Service
         public static string FilePath => Path.Combine(FullPath, "steamcmd.exe");
 
         /// <summary>
-        /// Ends the running steamcmd processes started from this folder; others, and errors, are
-        /// left alone.
+        /// Ends the running steamcmd processes; errors are left alone.
         /// </summary>
         public static void KillAll()
         {
-            var filePath = FilePath;
             foreach (var process in Process.GetProcessesByName("steamcmd"))
             {
                 try
                 {
-                    if (string.Equals(process.MainModule.FileName, filePath, StringComparison.OrdinalIgnoreCase))
-                    {
-                        process.Kill();
-                    }
+                    process.Kill();
                 }
                 catch (Exception)
                 {
-                }
-                finally
-                {
-                    process.Dispose();
                 }
             }
         }
