@@ -9,12 +9,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -58,11 +56,27 @@ namespace Selveza.Server
             Console.WriteLine($"Config server / download mirror: http://127.0.0.1:{port}/client/app.json");
             Console.WriteLine($"Data node: ws://127.0.0.1:{WsPort}/");
             Console.WriteLine("A2S_INFO (udp): " + string.Join(", ", udps.Select(x => x.Client.LocalEndPoint)));
-            Console.WriteLine("Enter or Ctrl+C stops.");
+            Console.WriteLine("A line of JSON is sent as it is to every client of the data node; an empty line or Ctrl+C stops.");
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-            new Thread(() => { if (Console.ReadLine() != null) stop.Set(); }) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                string line;
+                while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+                {
+                    try
+                    {
+                        JToken.Parse(line);
+                        ws.WebSocketServices["/"].Sessions.Broadcast(line);
+                    }
+                    catch (JsonException ex)
+                    {
+                        Console.WriteLine($"not sent, {ex.Message}");
+                    }
+                }
+                if (line != null) stop.Set();
+            }) { IsBackground = true }.Start();
             stop.WaitOne();
 
             http.Stop();
@@ -98,11 +112,7 @@ namespace Selveza.Server
                 }
                 else if (path == "/client/app.xml")
                 {
-                    var item = new XElement("item",
-                        new XElement("version", Assembly.GetExecutingAssembly().GetName().Version.ToString()),
-                        new XElement("url", baseUri),
-                        new XElement("mandatory", "false"));
-                    Reply(response, "application/xml", item.ToString());
+                    Reply(response, "application/xml", File.ReadAllText(Path.Combine(DataPath, "app.xml")));
                 }
                 else if (path == "/binds/csgo.json" || path == "/binds/insurgency.json")
                 {

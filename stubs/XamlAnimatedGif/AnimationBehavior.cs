@@ -27,11 +27,20 @@ namespace XamlAnimatedGif
     public static class AnimationBehavior
     {
         public static readonly DependencyProperty AutoStartProperty = DependencyProperty.RegisterAttached(
-            "AutoStart", typeof(bool), typeof(AnimationBehavior), new PropertyMetadata(true));
+            "AutoStart", typeof(bool), typeof(AnimationBehavior), new PropertyMetadata(false, OnAutoStartChanged));
 
         public static bool GetAutoStart(DependencyObject element) => (bool)element.GetValue(AutoStartProperty);
 
         public static void SetAutoStart(DependencyObject element, bool value) => element.SetValue(AutoStartProperty, value);
+
+        /// <summary>XAML wires Loaded/Error with AddHandler, not the Add*Handler methods, so setting AutoStart on the Image starts watching it.</summary>
+        private static void OnAutoStartChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is Image image && (bool)e.NewValue)
+            {
+                Hook(image);
+            }
+        }
 
         /// <summary>Raised on the Image when its source has loaded.</summary>
         public static readonly RoutedEvent LoadedEvent = EventManager.RegisterRoutedEvent(
@@ -77,6 +86,7 @@ namespace XamlAnimatedGif
             DependencyPropertyDescriptor.FromProperty(Image.SourceProperty, typeof(Image))
                 .AddValueChanged(image, (_, _) => Watch(image));
             image.ImageFailed += (_, e) => RaiseError(image, e.ErrorException);
+            Watch(image);
         }
 
         private static void Watch(Image image)
