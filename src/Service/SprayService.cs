@@ -71,7 +71,7 @@ namespace Selveza.Service
 
         /// <summary>
         /// spray/list (array) and spray/update (one): writes each spray whose files are missing or
-        /// differ. Only numeric Steam64 ids are taken, as they name the files.
+        /// differ.
         /// </summary>
         public static async Task Handle(JsonData data)
         {
@@ -95,7 +95,7 @@ namespace Selveza.Service
             }
             Directory.CreateDirectory(BasePath);
             var written = false;
-            foreach (var spray in sprays.Where(x => x != null && ulong.TryParse(x.Steam64, out _) && !string.IsNullOrEmpty(x.Data)))
+            foreach (var spray in sprays.Where(x => x != null && !string.IsNullOrEmpty(x.Data)))
             {
                 if (!Enabled)
                 {

@@ -86,7 +86,7 @@ namespace Selveza.Service
         /// </summary>
         public static void Start()
         {
-            Dispatch(() =>
+            Invoke(() =>
             {
                 try
                 {
@@ -116,7 +116,7 @@ namespace Selveza.Service
             {
                 while (InteropService.RegNotifyChangeKeyValue(key, true, InteropService.RegChangeNotifyFilter.Value | InteropService.RegChangeNotifyFilter.Key, IntPtr.Zero, false) == 0)
                 {
-                    Dispatch(Refresh);
+                    Invoke(Refresh);
                 }
             }
             finally
@@ -150,22 +150,6 @@ namespace Selveza.Service
             catch (Exception ex)
             {
                 MainViewModel.Error($"读取平台状态失败, {ex.Message}");
-            }
-        }
-
-        /// <summary>
-        /// Runs the action on the UI thread. Without WPF (Mono) Invoke fails before it starts and the
-        /// action runs here; the actions passed in catch their own errors.
-        /// </summary>
-        private static void Dispatch(Action action)
-        {
-            try
-            {
-                Invoke(action);
-            }
-            catch (Exception)
-            {
-                action();
             }
         }
 

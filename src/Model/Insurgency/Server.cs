@@ -794,28 +794,25 @@ namespace Selveza.Model.Insurgency
             {
                 workshops.AddRange(Map.Workshops);
             }
-            // The manifest sits two levels above AppPath. Only items it lists under
-            // WorkshopItemsInstalled and that this server or map asks for are handed on, so an
-            // item absent from the manifest is never added here.
+            // The manifest sits two levels above AppPath. Every item this server or map asks for is
+            // handed on: one listed under WorkshopItemsInstalled keeps its size and update time,
+            // any other (or all, without that list) is fetched as new.
+            VObject installed = null;
             var acf = Path.Combine(InsurgencyService.AppPath, "../../workshop/appworkshop_222880.acf");
             if (File.Exists(acf))
             {
-                // A manifest whose root is not an object yields null and skips workshop collection
-                // entirely.
                 var vdf = VdfConvert.Deserialize(File.ReadAllText(acf)).Value as VObject;
                 if (vdf is not null)
                 {
                     if (vdf.TryGetValue("WorkshopItemsInstalled", out var installedToken))
                     {
-                        foreach (var item in installedToken.Value<VObject>().Properties())
-                        {
-                            if (workshops.Contains(item.Key))
-                            {
-                                workshopItems.Add(new Workshop(item));
-                            }
-                        }
+                        installed = installedToken.Value<VObject>();
                     }
                 }
+            }
+            foreach (var id in workshops)
+            {
+                workshopItems.Add(installed is null ? new Workshop(id) : new Workshop(installed, id));
             }
             // Runs after file downloads finish, so the two dialogs never overlap.
             await DownloadWorkshops(workshopItems);
