@@ -179,8 +179,8 @@ namespace Selveza.Model
 
         private readonly SemaphoreSlim Semaphore = new SemaphoreSlim(0);
         /// <summary>
-        /// Waits for Load's release first. After the process exits, it waits again for a release
-        /// from the output reader before the native handles are freed in finally.
+        /// Waits for Load's release first. After the process exits, it waits again for the output
+        /// reader's release at the end of its reads before the native handles are freed in finally.
         /// </summary>
         public async Task Update(string steamLibrary, bool validate)
         {
@@ -194,6 +194,7 @@ namespace Selveza.Model
             }
 
             Data = new byte[4096];
+            Success = false;
 
             Message = "正在更新数据...";
 
@@ -203,6 +204,8 @@ namespace Selveza.Model
             IntPtr spawnCfg = IntPtr.Zero;
 
             NamedPipeClientStream stream = null;
+            IntPtr process_handle = IntPtr.Zero;
+            IntPtr thread_handle = IntPtr.Zero;
 
             try
             {
@@ -249,7 +252,7 @@ namespace Selveza.Model
                 stream = new NamedPipeClientStream(".", conout, PipeDirection.In, PipeOptions.Asynchronous);
                 stream.Connect();
 
-                if (WinPty.winpty_spawn(handle, spawnCfg, out IntPtr process_handle, out IntPtr thread_handle, out int creation_error, out err) is false)
+                if (WinPty.winpty_spawn(handle, spawnCfg, out process_handle, out thread_handle, out int creation_error, out err) is false)
                 {
                     throw new Exception(WinPty.winpty_error_msg(err));
                 }
@@ -268,7 +271,10 @@ namespace Selveza.Model
             }
             finally
             {
+                Process?.Dispose();
                 Process = null;
+                InteropService.CloseHandle(process_handle);
+                InteropService.CloseHandle(thread_handle);
                 stream?.Dispose();
                 WinPty.winpty_config_free(cfg);
                 WinPty.winpty_spawn_config_free(spawnCfg);
@@ -279,11 +285,13 @@ namespace Selveza.Model
 
         /// <summary>
         /// Handles one read of up to 4096 bytes of console output. The first matching phrase sets
-        /// progress. Success returns without issuing another read, which ends the chain. Every call
-        /// releases Semaphore in finally, including a read of zero length at end of stream.
+        /// progress. Success returns without issuing another read, which ends the chain. The call
+        /// that ends the chain releases Semaphore in finally, including a read of zero length at end
+        /// of stream.
         /// </summary>
         private void OutputDataReceived(IAsyncResult ar)
         {
+            var reading = false;
             try
             {
                 var stream = ar.AsyncState as Stream;
@@ -298,6 +306,7 @@ namespace Selveza.Model
                 if (string.IsNullOrWhiteSpace(log))
                 {
                     stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
+                    reading = true;
                     return;
                 }
                 File.AppendAllLines(TempPath, new string[] { log });
@@ -336,9 +345,9 @@ namespace Selveza.Model
                     Progress = 100;
                     Message = "数据更新失败";
                     Success = false;
-                    Semaphore.Release();
                 }
                 stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
+                reading = true;
             }
             catch (Exception)
             {
@@ -348,7 +357,10 @@ namespace Selveza.Model
             }
             finally
             {
-                Semaphore.Release();
+                if (!reading)
+                {
+                    Semaphore.Release();
+                }
             }
         }
     }

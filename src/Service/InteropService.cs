@@ -58,6 +58,9 @@ namespace Selveza.Service
         [DllImport("kernel32.dll", CharSet=CharSet.Auto, SetLastError=true)]
         public static extern int GetProcessId(IntPtr handle);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr handle);
+
         public enum SymbolicLink : uint
         {
             File = 0,

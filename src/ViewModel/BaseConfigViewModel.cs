@@ -50,12 +50,12 @@ namespace Selveza.ViewModel
         }
         /// <summary>
         /// Compares against the stored value first, so the registry is written and the "saved"
-        /// toast shown only when the value actually differs.
+        /// toast shown only when the value differs or none is stored yet.
         /// </summary>
         public void SetValue<T>(string field, T newValue)
         {
             var value = GetValue<T>(field, default);
-            if (value == null || !value.Equals(newValue))
+            if (value == null || !value.Equals(newValue) || Key.GetValue(field.ToLower()) is null)
             {
                 Key.SetValue(field.ToLower(), newValue);
                 if (ShowInfo)

@@ -136,7 +136,8 @@ namespace Selveza.ViewModel
                     // Fallback: overwrite the file from the start with the zip embedded in the
                     // assembly.
                     zipStream.Position = 0;
-                    await Assembly.GetExecutingAssembly().GetManifestResourceStream("Selveza.steamcmd.zip").CopyToAsync(zipStream);
+                    using var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("Selveza.steamcmd.zip");
+                    await resource.CopyToAsync(zipStream);
                     return true;
                 }
             }
@@ -169,12 +170,14 @@ namespace Selveza.ViewModel
             var spawnCfg = IntPtr.Zero;
 
             NamedPipeClientStream Stream = null;
+            var processHandle = IntPtr.Zero;
+            var threadHandle = IntPtr.Zero;
             try
             {
                 cfg = WinPty.winpty_config_new(2ul, out err);
                 if (err != IntPtr.Zero)
                 {
-                    return false;
+                    throw new Exception(WinPty.winpty_error_msg(err));
                 }
                 // A width of 320 columns keeps steamcmd's progress lines from wrapping, so the
                 // percentage regex sees them whole.
@@ -182,12 +185,12 @@ namespace Selveza.ViewModel
                 handle = WinPty.winpty_open(cfg, out err);
                 if (err != IntPtr.Zero)
                 {
-                    return false;
+                    throw new Exception(WinPty.winpty_error_msg(err));
                 }
                 spawnCfg = WinPty.winpty_spawn_config_new(WinPty.WINPTY_SPAWN_FLAG_AUTO_SHUTDOWN | WinPty.WINPTY_SPAWN_FLAG_EXIT_AFTER_SHUTDOWN, SteamCmdService.FilePath, SteamCmdService.FilePath + " +quit", SteamCmdService.FullPath, null, out err);
                 if (err != IntPtr.Zero)
                 {
-                    return false;
+                    throw new Exception(WinPty.winpty_error_msg(err));
                 }
                 // The pipe name is cut out of the winpty conout path at fixed offsets. processKey
                 // is the segment up to the next '-'.
@@ -200,9 +203,9 @@ namespace Selveza.ViewModel
                 // Connect to the output pipe before spawning so no early output is lost.
                 Stream.Connect();
 
-                if (WinPty.winpty_spawn(handle, spawnCfg, out var _, out var _, out int _, out err) == false)
+                if (WinPty.winpty_spawn(handle, spawnCfg, out processHandle, out threadHandle, out int _, out err) == false)
                 {
-                    return false;
+                    throw new Exception(WinPty.winpty_error_msg(err));
                 }
                 Stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, Stream);
 
@@ -221,6 +224,8 @@ namespace Selveza.ViewModel
                 // Every native handle is released in finally, whichever step failed; the free
                 // calls receive IntPtr.Zero for handles never created.
                 Stream?.Dispose();
+                InteropService.CloseHandle(processHandle);
+                InteropService.CloseHandle(threadHandle);
                 WinPty.winpty_config_free(cfg);
                 WinPty.winpty_spawn_config_free(spawnCfg);
                 WinPty.winpty_error_free(err);
@@ -241,7 +246,7 @@ namespace Selveza.ViewModel
         private StringBuilder Outputs = new StringBuilder();
         /// <summary>
         /// Read-callback chain: zero bytes signals end of output. Each chunk is scanned for "[ NN%
-        /// ]" and the next read is queued before the UI text is updated.
+        /// ]" and the UI text is updated before the next read is queued.
         /// </summary>
         private void OutputDataReceived(IAsyncResult ar)
         {
@@ -261,8 +266,8 @@ namespace Selveza.ViewModel
                 Percent = Convert.ToDouble(match.Groups[1].Value);
             }
             Outputs.Append(str);
-            stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
             Output = Outputs.ToString();
+            stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
         }
 
     }

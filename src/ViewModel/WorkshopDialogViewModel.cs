@@ -195,13 +195,16 @@ namespace Selveza.ViewModel
                         }
 
                     //写入到文件
-                    try
+                    lock (AppWorkshopItems)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                        File.WriteAllText(FilePath, VdfConvert.Serialize(AppWorkshop));
-                    }
-                    catch (IOException)
-                    {
+                        try
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                            File.WriteAllText(FilePath, VdfConvert.Serialize(AppWorkshop));
+                        }
+                        catch (IOException)
+                        {
+                        }
                     }
                 }
 

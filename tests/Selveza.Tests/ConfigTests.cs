@@ -44,6 +44,18 @@ namespace Selveza.Tests
         }
 
         [Fact]
+        public void GameConfig_ChoiceEqualToTheTypeDefaultIsStored()
+        {
+            TestSetup.Init();
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Selveza\730"))
+            {
+                key.DeleteValue("high", false);
+            }
+            new ViewModel.Csgo.ConfigViewModel { High = false };
+            Assert.False(new ViewModel.Csgo.ConfigViewModel().High);
+        }
+
+        [Fact]
         public async Task CoreConfig_SprayCleanRemovesOldSpraysAndOrphans()
         {
             TestSetup.Init();

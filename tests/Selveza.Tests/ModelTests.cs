@@ -94,16 +94,23 @@ namespace Selveza.Tests
         }
 
         [Fact]
-        public void CsgoMap_Type_RaisesTypeInfo()
+        public async Task Maps_Events_RaiseThePropertyAndWhatShowsIt()
         {
-            var map = new Model.Csgo.Map();
+            TestSetup.Init();
+            var csgo = new Model.Csgo.Server();
             var names = new List<string>();
-            map.PropertyChanged += (s, e) => names.Add(e.PropertyName);
-            map.Type = 2;
-            Assert.Contains("TypeInfo", names);
-            Assert.Equal("普通", map.TypeInfo);
-            map.Type = 99;
-            Assert.Equal("未定义", map.TypeInfo);
+            csgo.Map.PropertyChanged += (s, e) => names.Add(e.PropertyName);
+            await csgo.Handle(Json("map/loaded", "{'type':2}"));
+            Assert.Equal(new[] { "Type", "TypeInfo" }, names);
+            Assert.Equal("普通", csgo.Map.TypeInfo);
+            csgo.Map.Type = 99;
+            Assert.Equal("未定义", csgo.Map.TypeInfo);
+
+            var insurgency = new Model.Insurgency.Server();
+            names.Clear();
+            insurgency.NextMap.PropertyChanged += (s, e) => names.Add(e.PropertyName);
+            await insurgency.Handle(Json("nextmap/changed", "{'name':'market'}"));
+            Assert.Equal(new[] { "Name", "Display" }, names);
         }
 
         private static async Task<SourceQueryResult> Query(byte[] reply)

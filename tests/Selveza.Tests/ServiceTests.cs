@@ -264,6 +264,14 @@ namespace Selveza.Tests
             Assert.Contains("-w 1920", args);
             Assert.Contains("-h 1080", args);
             Assert.DoesNotContain("-fullscreen", args);
+
+            // A resolution at or below 1920x1080 is passed as it is, with the display mode.
+            config.Width = 1600;
+            config.Height = 900;
+            args = config.Params().ToList();
+            Assert.Contains("-w 1600", args);
+            Assert.Contains("-h 900", args);
+            Assert.Contains("-fullscreen", args);
         }
 
         [Fact]
@@ -273,17 +281,22 @@ namespace Selveza.Tests
             var config = Ioc.Default.GetService<ViewModel.Insurgency.ConfigViewModel>();
             var file = Path.Combine(InsurgencyService.GamePath, "cfg/autoexec.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllLines(file, new[] { "cl_forcepreload 1", "bind x y" });
+            File.WriteAllLines(file, new[] { "cl_forcepreload 1", "unbindall", "bind x y" });
             config.NoPreload = true;
             config.FullScreen = true;
             config.Windowed = true;
+            config.FpsMax = 60;
+            config.SaveFile(false);
+            config.FpsMax = 0;
 
             config.SaveFile(false);
 
             var lines = File.ReadAllLines(file);
             Assert.Contains("cl_forcepreload 0", lines);
             Assert.DoesNotContain("cl_forcepreload 1", lines);
-            Assert.Contains("bind x y", lines);
+            // The player's own lines keep their order, and a cleared frame cap leaves no fps_max.
+            Assert.Equal(new[] { "unbindall", "bind x y" }, lines.Take(2));
+            Assert.DoesNotContain(lines, x => x.StartsWith("fps_max "));
             var args = config.Params("+connect 127.0.0.1:27015").ToList();
             Assert.Contains("-fullscreen", args);
             Assert.DoesNotContain("-windowed", args);

@@ -38,7 +38,7 @@ namespace Selveza.Model.Csgo
         public string Name
         {
             get => _Name;
-            set => SetProperty(ref _Name, value, "Display");
+            set { if (SetProperty(ref _Name, value)) OnPropertyChanged("Display"); }
         }
         
         private string _Label;
@@ -46,12 +46,12 @@ namespace Selveza.Model.Csgo
         public string Label
         {
             get => _Label;
-            set => SetProperty(ref _Label, value, "Display");
+            set { if (SetProperty(ref _Label, value)) OnPropertyChanged("Display"); }
         }
 
         /// <summary>
         /// A blank or whitespace Label shows the bare Name. Otherwise both are combined, e.g. Label
-        /// "A" with Name "b" gives "A(b)". The Name and Label setters raise "Display" so bound
+        /// "A" with Name "b" gives "A(b)". The Name and Label setters also raise "Display" so bound
         /// views refresh this computed value.
         /// </summary>
         public string Display => string.IsNullOrWhiteSpace(Label) ? Name : $"{Label}({Name})";
@@ -77,7 +77,7 @@ namespace Selveza.Model.Csgo
         public int Type
         {
             get => _Type;
-            set => SetProperty(ref _Type, value, "TypeInfo");
+            set { if (SetProperty(ref _Type, value)) OnPropertyChanged("TypeInfo"); }
         }
         /// <summary>
         /// Any index outside Types, including negative values, falls back to Types[0], so the
@@ -90,9 +90,9 @@ namespace Selveza.Model.Csgo
         public int Flag
         {
             get => _Flag;
-            // FlagInfo is computed, so the setter raises its change notice for the display to
-            // update.
-            set => SetProperty(ref _Flag, value, "FlagInfo");
+            // FlagInfo is computed, so the setter also raises its change notice for the display
+            // to update.
+            set { if (SetProperty(ref _Flag, value)) OnPropertyChanged("FlagInfo"); }
         }
 
         public string FlagInfo

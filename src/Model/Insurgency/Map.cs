@@ -6,18 +6,18 @@ using System.Collections.Generic;
 namespace Selveza.Model.Insurgency
 {
     /// <summary>
-    /// The server's current map, updated from queued server events. Name and Label both raise
-    /// Display's change notification.
+    /// The server's current map, updated from queued server events. Name and Label raise their own
+    /// change notification and Display's.
     /// </summary>
     public class Map : ObservableObject
     {
         private string _Name;
         [JsonProperty(@"name")]
-        public string Name { get => _Name; set => SetProperty(ref _Name, value, nameof(Display)); }
+        public string Name { get => _Name; set { if (SetProperty(ref _Name, value)) OnPropertyChanged(nameof(Display)); } }
 
         private string _Label;
         [JsonProperty(@"label")]
-        public string Label { get => _Label; set => SetProperty(ref _Label, value, nameof(Display)); }
+        public string Label { get => _Label; set { if (SetProperty(ref _Label, value)) OnPropertyChanged(nameof(Display)); } }
 
         /// <summary>
         /// Shows the label with the map name in brackets, e.g. "Label(name)", or only the name when

@@ -172,6 +172,7 @@ namespace Selveza.View.Csgo
                 case Key.OemCloseBrackets:
                     (DataGrid.SelectedItem as Bind).Key = "]";
                     break;
+                case Key.OemPipe:
                 case Key.OemBackslash:
                     (DataGrid.SelectedItem as Bind).Key = "\\";
                     break;

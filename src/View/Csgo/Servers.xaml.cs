@@ -20,11 +20,12 @@ namespace Selveza.View.Csgo
         }
 
         /// <summary>
-        /// Listens on the whole window so F5 works wherever focus is. Each Loaded adds the handler
-        /// again, so reloading the control makes F5 refresh more than once.
+        /// Listens on the whole window so F5 works wherever focus is. The handler is taken off before
+        /// it is added, so a control loaded again refreshes once per F5.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            Window.GetWindow(this).KeyDown -= Servers_KeyDown;
             Window.GetWindow(this).KeyDown += Servers_KeyDown;
         }
 

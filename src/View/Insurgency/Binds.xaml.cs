@@ -161,6 +161,7 @@ namespace Selveza.View.Insurgency
                 case Key.Oem6:
                     (DataGrid.SelectedItem as Bind).Key = "]";
                     break;
+                case Key.Oem5:
                 case Key.OemBackslash:
                     (DataGrid.SelectedItem as Bind).Key = "\\";
                     break;

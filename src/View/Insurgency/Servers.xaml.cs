@@ -23,7 +23,8 @@ namespace Selveza.View.Insurgency
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // F5 is hooked on the host window so it fires wherever focus is inside that window,
-            // not only within this grid.
+            // not only within this grid; taken off first, so a control loaded again refreshes once.
+            Window.GetWindow(this).KeyDown -= Servers_KeyDown;
             Window.GetWindow(this).KeyDown += Servers_KeyDown;
         }
         

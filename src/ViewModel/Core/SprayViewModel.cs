@@ -120,8 +120,8 @@ namespace Selveza.ViewModel.Core
         /// </summary>
         private async Task Reload()
         {
-            // Loading is cleared only by Upload's finally block, so a reload is ignored while a
-            // previous load or upload is running.
+            // Loading is cleared when the Spray view's image has loaded or failed, and by Upload's
+            // finally block, so a reload is ignored while a previous load or upload is running.
             if (Loading)
             {
                 return;

@@ -186,11 +186,11 @@ namespace Selveza.ViewModel.Csgo
                        {
                            using (var reader = new JsonTextReader(sr))
                            {
-                               // The reader is consumed on the dispatcher thread, so the download
-                               // body is read there while the response is still open.
+                               // The body is read on this worker thread; only the combo box is
+                               // filled on the dispatcher thread.
+                               Binds = new JsonSerializer().Deserialize<List<Bind>>(reader);
                                await Application.Current.Dispatcher.InvokeAsync(() =>
                                {
-                                   Binds = new JsonSerializer().Deserialize<List<Bind>>(reader);
                                    ComboBox.Clear();
                                    ComboBox.AddRange(Binds.Select(x =>
                                    {

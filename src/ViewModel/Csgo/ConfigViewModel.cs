@@ -254,8 +254,8 @@ namespace Selveza.ViewModel.Csgo
             ShowNet = false;
             MaxSize = 1000;
             NoVid = true;
-            NoJoy = false;
-            NoBrowser = false;
+            NoJoy = true;
+            NoBrowser = true;
             ForceNoVSync = false;
             NoDynamicLight = false;
             SoftParticlesDefaultOff = true;
@@ -270,11 +270,11 @@ namespace Selveza.ViewModel.Csgo
             ShowInfo = false;
             if (Width == 0)
             {
-                Width = (int)SystemParameters.PrimaryScreenWidth;
+                Width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             }
             if (Height == 0)
             {
-                Height = (int)SystemParameters.PrimaryScreenHeight;
+                Height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
             }
             // Leaves Width and Height untouched when already set; only zero values are filled from
             // the primary screen size.
@@ -331,11 +331,11 @@ namespace Selveza.ViewModel.Csgo
                     lines.Add($"mat_setvideomode {Width} {Height} 1 0");
                 }
             }
-            // With FpsMax 0 an existing fps_max line is kept, unlike the other options, which are
-            // always removed first.
+            // Like the other options, an existing fps_max line is removed first, so FpsMax 0 leaves
+            // none.
+            lines.RemoveAll(x => x.StartsWith("fps_max ", StringComparison.OrdinalIgnoreCase));
             if (FpsMax > 0)
             {
-                lines.RemoveAll(x => x.StartsWith("fps_max ", StringComparison.OrdinalIgnoreCase));
                 lines.Add($"fps_max {FpsMax}");
             }
             // No trailing space in the prefix, so any line starting with this name is removed.
@@ -364,9 +364,7 @@ namespace Selveza.ViewModel.Csgo
             {
                 return;
             }
-            // Sorting makes the output order stable regardless of which options were added, but
-            // also reorders lines the player wrote by hand.
-            lines.Sort();
+            // The player's own lines keep their order; the options follow in a fixed order.
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             File.WriteAllLines(filePath, lines);
         }
@@ -383,13 +381,13 @@ namespace Selveza.ViewModel.Csgo
                 yield return "-perfectworld";
             }
             // Oversized resolutions launch at 1920x1080 and rely on the autoexec mode switch from
-            // SaveFile, so -fullscreen is not emitted in that case.
-            if (Width > 1920 || Height > 1080)
+            // SaveFile, so -fullscreen is not emitted in that case; smaller ones are passed as set.
+            if ((Width > 0 && Height > 0) || Width > 1920 || Height > 1080)
             {
                 yield return $"-w {Math.Min(1920, Width)}";
                 yield return $"-h {Math.Min(1080, Height)}";
             }
-            else if (FullScreen)
+            if (FullScreen && Width <= 1920 && Height <= 1080)
             {
                 yield return "-fullscreen";
             }

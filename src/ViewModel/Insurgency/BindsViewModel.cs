@@ -147,13 +147,11 @@ namespace Selveza.ViewModel.Insurgency
                         using (var sr = new StreamReader(stream))
                         using (var reader = new JsonTextReader(sr))
                         {
+                            // The response stream is read on this worker thread, inside the
+                            // using block; only the combo box is filled on the UI thread.
+                            Binds = new JsonSerializer().Deserialize<List<Bind>>(reader);
                             await Application.Current.Dispatcher.InvokeAsync(() =>
                             {
-                                // Deserialization reads the response stream while on the UI
-                                // thread; the stream is only valid inside the using block, so it
-                                // cannot move out after it.
-                                Binds = new JsonSerializer().Deserialize<List<Bind>>(reader);
-
                                 ComboBox.Clear();
                                 // Separator entries become menu dividers; other entries carry the
                                 // command in Tag for the combo box.

@@ -281,7 +281,7 @@ public class ConfigViewModel : BaseConfigViewModel
         ShowNet = false;
         MaxSize = 1000;
         NoVid = true;
-        NoJoy = false;
+        NoJoy = true;
         ForceNoVSync = false;
         NoDynamicLight = false;
         SoftParticlesDefaultOff = true;
@@ -304,10 +304,9 @@ public class ConfigViewModel : BaseConfigViewModel
     {
         ShowInfo = false;
         // Width and Height are filled from the primary screen only when they are 0, so a
-        // resolution the user has set is kept; WPF reports these values in device-independent
-        // units, truncated to int.
-        if (Width == 0) Width = (int)SystemParameters.PrimaryScreenWidth;
-        if (Height == 0) Height = (int)SystemParameters.PrimaryScreenHeight;
+        // resolution the user has set is kept; the screen's bounds are in pixels.
+        if (Width == 0) Width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+        if (Height == 0) Height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
         // This matches the MaxThreads cap of 16 processors.
         Threads = Math.Min(16, Environment.ProcessorCount);
         High = true;
@@ -339,11 +338,10 @@ public class ConfigViewModel : BaseConfigViewModel
                 e = lines.Count > 0;
             }
 
+            // fps_max lines are removed first; with FpsMax at 0 none is written.
+            lines.RemoveAll(x => x.StartsWith("fps_max ", StringComparison.OrdinalIgnoreCase));
             if (FpsMax > 0)
             {
-                // fps_max lines are removed only when a new value is written; with FpsMax at 0 any
-                // existing fps_max line stays in the file.
-                lines.RemoveAll(x => x.StartsWith("fps_max ", StringComparison.OrdinalIgnoreCase));
                 lines.Add(string.Format("fps_max {0}", FpsMax));
             }
 
@@ -367,9 +365,7 @@ public class ConfigViewModel : BaseConfigViewModel
             // 不需要保存, 跳过
             if (lines.Count == 0 && !e) return;
 
-            // Sorting reorders every line, including lines kept from the user's own file, so their
-            // original order is not preserved across saves.
-            lines.Sort();
+            // Lines kept from the user's own file keep their order; the options follow them.
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
         }
