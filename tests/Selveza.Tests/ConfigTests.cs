@@ -47,10 +47,8 @@ namespace Selveza.Tests
         public void GameConfig_ChoiceEqualToTheTypeDefaultIsStored()
         {
             TestSetup.Init();
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Selveza\730"))
-            {
-                key.DeleteValue("high", false);
-            }
+            // Not disposed: under Mono that can break the key the Ioc Csgo config holds on this path.
+            Registry.CurrentUser.CreateSubKey(@"Software\Selveza\730").DeleteValue("high", false);
             new ViewModel.Csgo.ConfigViewModel { High = false };
             Assert.False(new ViewModel.Csgo.ConfigViewModel().High);
         }
