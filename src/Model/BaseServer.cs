@@ -14,7 +14,7 @@ namespace Selveza.Model
         private int _Players;
         private int _MaxPlayers;
         private OptimizedObservableCollection<BaseClient> _Clients;
-        private string _Latancy;
+        private string _Latency;
 
         [JsonProperty("id")]
         public int Id { get => _Id; set => SetProperty(ref _Id, value); }
@@ -50,7 +50,7 @@ namespace Selveza.Model
 
             }
         }
-        public string Latancy { get => _Latancy; set => SetProperty(ref _Latancy, value); }
+        public string Latency { get => _Latency; set => SetProperty(ref _Latency, value); }
 
         /// <summary>
         /// 重写此方法，实现连接操作

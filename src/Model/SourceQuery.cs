@@ -12,7 +12,7 @@ namespace Selveza.Model
     {
         public bool Success;
         public IPEndPoint EndPoint;
-        public ulong Latancy;
+        public ulong Latency;
 
         public byte Protocol;
         public string Name;
@@ -67,7 +67,7 @@ namespace Selveza.Model
 
                     var response = await client.ReceiveAsync();
                     stopwatch.Stop();
-                    result.Latancy = (ulong)stopwatch.ElapsedMilliseconds;
+                    result.Latency = (ulong)stopwatch.ElapsedMilliseconds;
                     result.Success = true;
 
                     if (response.Buffer.Length < 5 || response.Buffer.Take(4).Any(x => x != 0xFF))

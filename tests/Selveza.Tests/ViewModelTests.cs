@@ -45,8 +45,8 @@ namespace Selveza.Tests
                 await viewModel.Refresh(null);
                 Assert.Equal("Test", up.Name);
                 Assert.Equal(32, up.MaxPlayers);
-                Assert.True(ulong.TryParse(up.Latancy, out _));
-                Assert.Equal("查询失败", down.Latancy);
+                Assert.True(ulong.TryParse(up.Latency, out _));
+                Assert.Equal("查询失败", down.Latency);
             }
             finally
             {

@@ -301,7 +301,7 @@ namespace Selveza.Model.Csgo
             EndPoint = queryData.EndPoint;
             if (queryData.Success)
             {
-                Latancy = $"{queryData.Latancy}";
+                Latency = $"{queryData.Latency}";
                 // Configured values win over queried ones.
                 if (MaxPlayers == 0)
                 {
@@ -314,7 +314,7 @@ namespace Selveza.Model.Csgo
             }
             else
             {
-                Latancy = "查询失败";
+                Latency = "查询失败";
             }
             Loading = false;
         }

@@ -638,7 +638,7 @@ namespace Selveza.Model.Insurgency
             EndPoint = queryData.EndPoint;
             if (queryData.Success)
             {
-                Latancy = $"{queryData.Latancy}";
+                Latency = $"{queryData.Latency}";
                 // MaxPlayers and Name are filled from the query only when not already set, so
                 // configured values win over queried ones.
                 if (MaxPlayers == 0)
@@ -652,8 +652,8 @@ namespace Selveza.Model.Insurgency
             }
             else
             {
-                // Latancy is a display string, so failure is shown as text instead of a number.
-                Latancy = "查询失败";
+                // Latency is a display string, so failure is shown as text instead of a number.
+                Latency = "查询失败";
             }
             Loading = false;
         }
