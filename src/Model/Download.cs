@@ -118,16 +118,16 @@ namespace Selveza.Model
         private async Task ValidateFile(HttpClient client, string filePath, string fileName, CancellationToken token)
         {
             Message = "验证文件...";
-            string fileName2 = fileName + ".sha1";
+            string sha1Name = fileName + ".sha1";
             client.DefaultRequestHeaders.Range = null;
-            using (var response = await client.GetAsync(fileName2, HttpCompletionOption.ResponseHeadersRead, token))
+            using (var response = await client.GetAsync(sha1Name, HttpCompletionOption.ResponseHeadersRead, token))
             {
                 response.EnsureSuccessStatusCode();
                 using var provider = SHA1.Create();
                 using var stream = new FileStream(filePath, FileMode.Open);
-                string value = string.Join("", provider.ComputeHash(stream).Select(x => x.ToString("x2")));
-                string value2 = await response.Content.ReadAsStringAsync();
-                if (value.Equals(value2, StringComparison.OrdinalIgnoreCase))
+                string hash = string.Join("", provider.ComputeHash(stream).Select(x => x.ToString("x2")));
+                string expected = await response.Content.ReadAsStringAsync();
+                if (hash.Equals(expected, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -139,12 +139,12 @@ namespace Selveza.Model
             throw new FileFormatException("文件校验失败");
         }
 
-        private async Task ProcessDownload(Stream stream1, Stream stream2, CancellationToken token)
+        private async Task ProcessDownload(Stream input, Stream output, CancellationToken token)
         {
-            using (stream1)
+            using (input)
             {
-                stream1.ReadTimeout = 30000;
-                using (stream2)
+                input.ReadTimeout = 30000;
+                using (output)
                 using (new Timer(o =>
                 {
                     long speed = TempSize - LastSize;
@@ -166,15 +166,15 @@ namespace Selveza.Model
                 {
                     LastSize = TempSize;
                     byte[] data = new byte[4096];
-                    while (stream1.CanRead)
+                    while (input.CanRead)
                     {
-                        int count = await stream1.ReadAsync(data, 0, data.Length);
+                        int count = await input.ReadAsync(data, 0, data.Length);
                         token.ThrowIfCancellationRequested();
                         if (count == 0)
                         {
                             break;
                         }
-                        await stream2.WriteAsync(data, 0, count);
+                        await output.WriteAsync(data, 0, count);
                         token.ThrowIfCancellationRequested();
                         TempSize += count;
                     }

@@ -216,7 +216,7 @@ namespace Selveza.Model
         /// </summary>
         public void WriteVMT()
         {
-            var VMT = new VProperty("LightmappedGeneric", new VObject
+            var vmt = new VProperty("LightmappedGeneric", new VObject
             {
                 { "$basetexture", new VValue("selveza/sprays/" + Path.GetFileNameWithoutExtension(VTFPath))},
                 { "$decal", new VValue(1) },
@@ -236,7 +236,7 @@ namespace Selveza.Model
                     } }
                 }}
             });
-            File.WriteAllText(VMTPath, VdfConvert.Serialize(VMT));
+            File.WriteAllText(VMTPath, VdfConvert.Serialize(vmt));
             VMTInfo = new FileInfo(VMTPath);
         }
 

@@ -71,7 +71,7 @@ namespace Selveza.Model
             Title = property.Key;
             if (property.Value is VObject data)
             {
-                Prase(data);
+                Parse(data);
             }
             Load();
         }
@@ -81,7 +81,7 @@ namespace Selveza.Model
             {
                 if (value is VObject data)
                 {
-                    Prase(data);
+                    Parse(data);
                 }
             }
             PublishedFileId = publishedfileid;
@@ -93,7 +93,7 @@ namespace Selveza.Model
         /// Missing or non-scalar "size" and "timeupdated" entries are left as they are, so
         /// TimeUpdated stays 0 and any remote time counts as newer.
         /// </summary>
-        private void Prase(VObject data)
+        private void Parse(VObject data)
         {
             {
                 if (data.TryGetValue("size", out var value))
@@ -107,9 +107,9 @@ namespace Selveza.Model
             {
                 if (data.TryGetValue("timeupdated", out var value))
                 {
-                    if (value is VValue size)
+                    if (value is VValue time)
                     {
-                        TimeUpdated = size.Value<long>();
+                        TimeUpdated = time.Value<long>();
                     }
                 }
             }
@@ -204,8 +204,8 @@ namespace Selveza.Model
             IntPtr spawnCfg = IntPtr.Zero;
 
             NamedPipeClientStream stream = null;
-            IntPtr process_handle = IntPtr.Zero;
-            IntPtr thread_handle = IntPtr.Zero;
+            IntPtr processHandle = IntPtr.Zero;
+            IntPtr threadHandle = IntPtr.Zero;
 
             try
             {
@@ -252,12 +252,12 @@ namespace Selveza.Model
                 stream = new NamedPipeClientStream(".", conout, PipeDirection.In, PipeOptions.Asynchronous);
                 stream.Connect();
 
-                if (WinPty.winpty_spawn(handle, spawnCfg, out process_handle, out thread_handle, out int creation_error, out err) is false)
+                if (WinPty.winpty_spawn(handle, spawnCfg, out processHandle, out threadHandle, out int creationError, out err) is false)
                 {
                     throw new Exception(WinPty.winpty_error_msg(err));
                 }
 
-                Process = Process.GetProcessById(InteropService.GetProcessId(process_handle));
+                Process = Process.GetProcessById(InteropService.GetProcessId(processHandle));
 
                 stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
 
@@ -273,8 +273,8 @@ namespace Selveza.Model
             {
                 Process?.Dispose();
                 Process = null;
-                InteropService.CloseHandle(process_handle);
-                InteropService.CloseHandle(thread_handle);
+                InteropService.CloseHandle(processHandle);
+                InteropService.CloseHandle(threadHandle);
                 stream?.Dispose();
                 WinPty.winpty_config_free(cfg);
                 WinPty.winpty_spawn_config_free(spawnCfg);

@@ -31,8 +31,8 @@ namespace Selveza.View
             try
             {
                 var currentPath = Assembly.GetEntryAssembly().Location;
-                var fileName = Path.GetDirectoryName(currentPath);
-                var newPath = Path.Combine(fileName, $"Selveza.exe");
+                var directory = Path.GetDirectoryName(currentPath);
+                var newPath = Path.Combine(directory, "Selveza.exe");
                 // Already named Selveza.exe, so there is nothing to rename.
                 if (currentPath.Equals(newPath, StringComparison.OrdinalIgnoreCase))
                 {

@@ -33,7 +33,7 @@ namespace Selveza.ViewModel
 
         private System.Threading.Timer Timer;
         private SemaphoreSlim Semaphore;
-        private DateTimeOffset DateTimeOffset;
+        private DateTimeOffset StartTime;
         public AsyncRelayCommand<bool> CloseCommand
         {
             get => new AsyncRelayCommand<bool>(e => Close(e));
@@ -57,7 +57,7 @@ namespace Selveza.ViewModel
             Success = false;
             Server = server;
 
-            DateTimeOffset = DateTimeOffset.Now;
+            StartTime = DateTimeOffset.Now;
             // Ticks every second on a thread-pool thread to refresh the elapsed time shown as
             // hh:mm:ss.
             Timer = new System.Threading.Timer(OnTimer, 0, 0, 1000);
@@ -98,7 +98,7 @@ namespace Selveza.ViewModel
         }
         private void OnTimer(object state)
         {
-            Time = DateTimeOffset.Now.Subtract(DateTimeOffset).ToString(@"hh\:mm\:ss");
+            Time = DateTimeOffset.Now.Subtract(StartTime).ToString(@"hh\:mm\:ss");
         }
         /// <summary>
         /// A removal means a slot may have opened, so try connecting again. Presence of the local

@@ -49,18 +49,18 @@ namespace Selveza.ViewModel
             set => SetProperty(ref _Percent, value);
         }
 
-        private SemaphoreSlim Semaphore1;
-        private SemaphoreSlim Semaphore2;
+        private SemaphoreSlim Finished;
+        private SemaphoreSlim OutputEnded;
         public async Task Start()
         {
-            Semaphore1 = new SemaphoreSlim(0);
-            var ZipPath = Path.Combine(SteamCmdService.FullPath, "steamcmd.zip");
-            if (await Download(ZipPath) == false)
+            Finished = new SemaphoreSlim(0);
+            var zipPath = Path.Combine(SteamCmdService.FullPath, "steamcmd.zip");
+            if (await Download(zipPath) == false)
             {
                 return;
             }
             StepIndex++;
-            await Decompress(ZipPath);
+            await Decompress(zipPath);
             StepIndex++;
             if (await ResourceService.Check("Selveza.winpty.winpty.zip", "") == false)
             {
@@ -71,19 +71,19 @@ namespace Selveza.ViewModel
                 return;
             }
 
-            // The final await blocks until Update releases Semaphore1. Update releases it only on
+            // The final await blocks until Update releases Finished. Update releases it only on
             // success, and after a failure this step is never reached.
             StepIndex++;
-            await Semaphore1.WaitAsync();
+            await Finished.WaitAsync();
         }
 
-        private async Task<bool> Download(string ZipPath)
+        private async Task<bool> Download(string zipPath)
         {
             // Loops so that "retry" recreates the file from scratch. FileMode.Create truncates any
             // partial data.
             while (true)
             {
-                using var zipStream = new FileStream(ZipPath, FileMode.Create, FileAccess.Write);
+                using var zipStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write);
 
                 try
                 {
@@ -157,7 +157,7 @@ namespace Selveza.ViewModel
         }
         private async Task<bool> Update()
         {
-            Semaphore2 = new SemaphoreSlim(0);
+            OutputEnded = new SemaphoreSlim(0);
             Message = "正在更新";
             Percent = 0;
             Output = null;
@@ -169,7 +169,7 @@ namespace Selveza.ViewModel
             var cfg = IntPtr.Zero;
             var spawnCfg = IntPtr.Zero;
 
-            NamedPipeClientStream Stream = null;
+            NamedPipeClientStream stream = null;
             var processHandle = IntPtr.Zero;
             var threadHandle = IntPtr.Zero;
             try
@@ -199,20 +199,20 @@ namespace Selveza.ViewModel
                 var processKey = pipeName.Substring(15);
                 processKey = processKey.Substring(0, processKey.IndexOf('-'));
 
-                Stream = new NamedPipeClientStream(".", pipeName, PipeDirection.In, PipeOptions.Asynchronous);
+                stream = new NamedPipeClientStream(".", pipeName, PipeDirection.In, PipeOptions.Asynchronous);
                 // Connect to the output pipe before spawning so no early output is lost.
-                Stream.Connect();
+                stream.Connect();
 
                 if (WinPty.winpty_spawn(handle, spawnCfg, out processHandle, out threadHandle, out int _, out err) == false)
                 {
                     throw new Exception(WinPty.winpty_error_msg(err));
                 }
-                Stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, Stream);
+                stream.BeginRead(Data, 0, Data.Length, OutputDataReceived, stream);
 
                 // Waits until the pipe reaches end of stream, meaning steamcmd exited;
                 // auto-shutdown flags close the console at that point.
-                await Semaphore2.WaitAsync();
-                Semaphore1.Release();
+                await OutputEnded.WaitAsync();
+                Finished.Release();
             }
             catch (Exception e)
             {
@@ -223,7 +223,7 @@ namespace Selveza.ViewModel
             {
                 // Every native handle is released in finally, whichever step failed; the free
                 // calls receive IntPtr.Zero for handles never created.
-                Stream?.Dispose();
+                stream?.Dispose();
                 InteropService.CloseHandle(processHandle);
                 InteropService.CloseHandle(threadHandle);
                 WinPty.winpty_config_free(cfg);
@@ -254,7 +254,7 @@ namespace Selveza.ViewModel
             var count = stream.EndRead(ar);
             if (count == 0)
             {
-                Semaphore2.Release();
+                OutputEnded.Release();
                 return;
             }
             var str = Encoding.UTF8.GetString(Data, 0, count);

@@ -135,7 +135,7 @@ namespace Selveza.Model.Core
                 using var stream = await response.Content.ReadAsStreamAsync();
 
                 var data = new byte[4096];
-                var size1 = 0;
+                var count = 0;
 
                 // Restarted so the transfer timing excludes connection time.
                 stopwatch.Restart();
@@ -156,9 +156,9 @@ namespace Selveza.Model.Core
                         cts.Token.ThrowIfCancellationRequested();
 
                         // Zero means end of stream, the only normal finish.
-                        size1 = await stream.ReadAsync(data, 0, data.Length);
+                        count = await stream.ReadAsync(data, 0, data.Length);
 
-                        if (size1 == 0)
+                        if (count == 0)
                         {
                             stopwatch.Stop();
 
@@ -171,7 +171,7 @@ namespace Selveza.Model.Core
                         token.ThrowIfCancellationRequested();
                         cts.Token.ThrowIfCancellationRequested();
 
-                        position += size1;
+                        position += count;
                     }
                 }
             }

@@ -44,21 +44,21 @@ namespace Selveza.Model.Insurgency
                 return;
             }
 
-            var event_name = data.Events.Dequeue();
+            var eventName = data.Events.Dequeue();
 
-            if (event_name == @"start")
+            if (eventName == @"start")
             {
                 OnStart(data);
             }
-            else if (event_name == @"end")
+            else if (eventName == @"end")
             {
                 OnEnd(data);
             }
-            else if (event_name == "loaded")
+            else if (eventName == "loaded")
             {
                 OnLoaded(data);
             }
-            else if (event_name == "changed")
+            else if (eventName == "changed")
             {
                 OnChanged(data);
             }

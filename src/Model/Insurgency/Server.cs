@@ -439,12 +439,12 @@ namespace Selveza.Model.Insurgency
             {
                 return;
             }
-            var newClient = data?.Data?.ToObject<BaseClan>();
-            if (newClient is null)
+            var clan = data?.Data?.ToObject<BaseClan>();
+            if (clan is null)
             {
                 return;
             }
-            oldClient.Clan = newClient;
+            oldClient.Clan = clan;
         }
 
         private async Task OnClientTeam(JsonData data)

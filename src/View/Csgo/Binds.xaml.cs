@@ -28,7 +28,7 @@ namespace Selveza.View.Csgo
         /// True while a command combo box's drop-down is open; OnPreviewMouseWheel then leaves the
         /// wheel to the open list instead of forwarding it.
         /// </summary>
-        private bool Handled = false;
+        private bool DropDownOpen = false;
 
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {
@@ -334,7 +334,7 @@ namespace Selveza.View.Csgo
         /// </summary>
         private void OnComboBoxDropDown(object sender, EventArgs e)
         {
-            Handled = (sender as ComboBox).IsDropDownOpen;
+            DropDownOpen = (sender as ComboBox).IsDropDownOpen;
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace Selveza.View.Csgo
         /// </summary>
         private void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            if (Handled || e.Handled)
+            if (DropDownOpen || e.Handled)
             {
                 return;
             }

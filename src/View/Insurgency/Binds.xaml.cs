@@ -14,7 +14,7 @@ namespace Selveza.View.Insurgency
     public partial class Binds : UserControl
     {
         //标记
-        private bool Handled = false;
+        private bool DropDownOpen = false;
 
         /// <summary>
         /// DataContext comes from the Ioc container, so BindsViewModel must be registered first.
@@ -308,7 +308,7 @@ namespace Selveza.View.Insurgency
         {
             // Tracks whether a combo box list is open so wheel moves stay in that list and are not
             // passed to the parent.
-            Handled = (sender as ComboBox).IsDropDownOpen;
+            DropDownOpen = (sender as ComboBox).IsDropDownOpen;
         }
 
         //DataGrid 滚动时 将事件交给父元素处理
@@ -316,7 +316,7 @@ namespace Selveza.View.Insurgency
         {
             // Skips events already handled, e.g. one taken by the binding text box, so it is not
             // forwarded twice.
-            if (!Handled && !e.Handled)
+            if (!DropDownOpen && !e.Handled)
             {
                 e.Handled = true;
                 if ((sender as Control).Parent is UIElement uiElement)

@@ -180,7 +180,7 @@ namespace Selveza.ViewModel.Core
             ShowInfo = false;
             // Spraying is paused while files move so the service does not touch half-moved files;
             // the previous state is restored afterward.
-            var _Enabled = SprayService.Enabled;
+            var enabled = SprayService.Enabled;
             SprayService.Enabled = false;
             SprayEnabled = false;
             await Task.Run(() =>
@@ -217,7 +217,7 @@ namespace Selveza.ViewModel.Core
                     }
                 }
             });
-            SprayService.Enabled = _Enabled;
+            SprayService.Enabled = enabled;
             SprayEnabled = true;
             ShowInfo = true;
             // SprayPath is updated only after the move so the background task reads the old
@@ -341,14 +341,14 @@ namespace Selveza.ViewModel.Core
             {
                 Key = Registry.CurrentUser.CreateSubKey("Software\\Selveza");
             }
-            var UpdaterInterval = GetValue("UpdaterInterval", 3600);
+            var interval = GetValue("UpdaterInterval", 3600);
             // A stored value not in the list (from manual editing, for example) falls back to
             // hourly so FirstOrDefault never yields null.
-            if (!UpdaterIntervals.Any(x => x.Value == UpdaterInterval))
+            if (!UpdaterIntervals.Any(x => x.Value == interval))
             {
-                UpdaterInterval = 3600;
+                interval = 3600;
             }
-            this.UpdaterInterval = UpdaterIntervals.FirstOrDefault(x => x.Value == UpdaterInterval);
+            UpdaterInterval = UpdaterIntervals.FirstOrDefault(x => x.Value == interval);
             // Clamped to 1..100 to match the Concurrencies choices; e.g. a stored 500 becomes 100.
             Concurrency = Math.Max(1, Math.Min(100, Convert.ToInt32(GetValue("Concurrency", AppService.Concurrency))));
             Timeout = Math.Max(1, Math.Min(100, Convert.ToInt32(GetValue("Timeout", _Timeout))));

@@ -30,7 +30,7 @@ namespace Selveza.ViewModel.Csgo
         /// </summary>
         public OptimizedObservableCollection<Control> ComboBox { get; private set; } = new OptimizedObservableCollection<Control>();
         public OptimizedObservableCollection<Bind> Items { get; private set; } = new OptimizedObservableCollection<Bind>();
-        public bool _Loading;
+        private bool _Loading;
 
         public BindsViewModel()
         {

@@ -303,13 +303,12 @@ namespace Selveza.ViewModel.Csgo
             }
             var filePath = Path.Combine(CsgoService.GamePath, "cfg/autoexec.cfg");
             var lines = new List<string>();
-            // Despite the name, true means the file had content before edits, so an emptied file
-            // is still rewritten.
-            var empty = false;
+            // True when the file had content before edits, so an emptied file is still rewritten.
+            var hadContent = false;
             if (File.Exists(filePath))
             {
                 lines.AddRange(File.ReadAllLines(filePath));
-                empty = lines.Count > 0;
+                hadContent = lines.Count > 0;
             }
             lines.RemoveAll(x => x.StartsWith("mat_setvideomode ", StringComparison.OrdinalIgnoreCase));
             // Resolutions above 1920x1080 are set through mat_setvideomode in autoexec, while
@@ -360,7 +359,7 @@ namespace Selveza.ViewModel.Csgo
                 lines.Add("r_dynamic 0");
             }
             // Skips creating a file that would be empty when none existed or it was already empty.
-            if (lines.Count == 0 && !empty)
+            if (lines.Count == 0 && !hadContent)
             {
                 return;
             }

@@ -183,11 +183,11 @@ namespace Selveza.ViewModel.Insurgency
         {
             // Adds the preset's auto key only for keys that no current bind uses, compared
             // case-insensitively, so existing user binds are never overwritten.
-            var m1 = Binds.Where(x => !string.IsNullOrWhiteSpace(x.Auto))
+            var presets = Binds.Where(x => !string.IsNullOrWhiteSpace(x.Auto))
                 .Where(x => Items.FirstOrDefault(y => x.Auto.Equals(y.Key, StringComparison.OrdinalIgnoreCase)) == null);
 
             //自动绑定按键
-            foreach (var m in m1) Items.Add(new Bind { Key = m.Auto, Cmd = m.Cmd });
+            foreach (var preset in presets) Items.Add(new Bind { Key = preset.Auto, Cmd = preset.Cmd });
         }
 
         public AsyncRelayCommand ResetCommand => new(Reset);

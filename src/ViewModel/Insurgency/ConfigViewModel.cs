@@ -326,16 +326,16 @@ public class ConfigViewModel : BaseConfigViewModel
     /// <param name="alert"></param>
     public void SaveFile(bool alert = true)
     {
-        var GameRoot = InsurgencyService.GamePath;
-        if (Directory.Exists(GameRoot))
+        var gameRoot = InsurgencyService.GamePath;
+        if (Directory.Exists(gameRoot))
         {
-            var path = Path.Combine(GameRoot, "cfg/autoexec.cfg");
+            var path = Path.Combine(gameRoot, "cfg/autoexec.cfg");
             var lines = new List<string>();
-            var e = false;
+            var hadContent = false;
             if (File.Exists(path))
             {
                 lines.AddRange(File.ReadAllLines(path));
-                e = lines.Count > 0;
+                hadContent = lines.Count > 0;
             }
 
             // fps_max lines are removed first; with FpsMax at 0 none is written.
@@ -363,7 +363,7 @@ public class ConfigViewModel : BaseConfigViewModel
             if (NoDynamicLight) lines.Add("r_dynamic 0");
 
             // 不需要保存, 跳过
-            if (lines.Count == 0 && !e) return;
+            if (lines.Count == 0 && !hadContent) return;
 
             // Lines kept from the user's own file keep their order; the options follow them.
             Directory.CreateDirectory(Path.GetDirectoryName(path));
