@@ -59,7 +59,7 @@ namespace Selveza.Model
             try
             {
                 using (var client = new UdpClient(host, port))
-                using (new System.Threading.Timer(o => client.Close(), null, 2000, -1))
+                using (new System.Threading.Timer(o => client.Close(), null, 2000, System.Threading.Timeout.Infinite))
                 {
                     result.EndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
                     var stopwatch = Stopwatch.StartNew();

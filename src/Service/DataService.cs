@@ -37,9 +37,9 @@ namespace Selveza.Service
 
         public static async void Start()
         {
-            // The timer starts disabled (-1, -1) and is only armed from OnOpen. This is why the
+            // The timer starts disabled and is only armed from OnOpen. This is why the
             // socket it pings is always assigned by the time the timer fires.
-            Timer = new Timer(o => WebSocket.Ping(), null, -1, -1);
+            Timer = new Timer(o => WebSocket.Ping(), null, Timeout.Infinite, Timeout.Infinite);
 
             WebSocket = new WebSocket(Url.AbsoluteUri);
             WebSocket.Compression = CompressionMethod.Deflate;
@@ -59,7 +59,7 @@ namespace Selveza.Service
         private static async void WebSocket_OnClose(object sender, CloseEventArgs e)
         {
             // Pinging stops while the socket is closed. It is re-armed on the next open.
-            Timer.Change(-1, -1);
+            Timer.Change(Timeout.Infinite, Timeout.Infinite);
 
             MainViewModel.Error("数据节点连接错误, 正在重试.");
 

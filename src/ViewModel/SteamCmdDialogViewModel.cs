@@ -174,7 +174,7 @@ namespace Selveza.ViewModel
             var threadHandle = IntPtr.Zero;
             try
             {
-                cfg = WinPty.winpty_config_new(2ul, out err);
+                cfg = WinPty.winpty_config_new(WinPty.WINPTY_FLAG_PLAIN_OUTPUT, out err);
                 if (err != IntPtr.Zero)
                 {
                     throw new Exception(WinPty.winpty_error_msg(err));

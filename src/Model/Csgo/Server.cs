@@ -325,7 +325,7 @@ namespace Selveza.Model.Csgo
 
         public override async Task Connect()
         {
-            AppId = 730;
+            AppId = CsgoService.AppId;
             if (!await CsgoService.CheckInstalled(true))
             {
                 return;

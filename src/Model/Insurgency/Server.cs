@@ -665,7 +665,7 @@ namespace Selveza.Model.Insurgency
         public override async Task Connect()
         {
             // Set before the install check because both start paths below use AppId.
-            AppId = 222880;
+            AppId = InsurgencyService.AppId;
             if (!await InsurgencyService.CheckInstalled(true))
             {
                 return;
@@ -868,7 +868,7 @@ namespace Selveza.Model.Insurgency
             var viewmodel = (dialog.Content as View.WorkshopDialog).DataContext as WorkshopDialogViewModel;
             viewmodel.Title = "正在下载创意工坊";
             viewmodel.Items = items;
-            await viewmodel.Start(222880, InsurgencyService.SteamLibrary, false);
+            await viewmodel.Start(InsurgencyService.AppId, InsurgencyService.SteamLibrary, false);
             await dialog.Dispatcher.InvokeAsync(dialog.Close);
         }
 

@@ -15,7 +15,7 @@ namespace Selveza.ViewModel.Csgo
     /// </summary>
     public class ConfigViewModel : BaseConfigViewModel
     {
-        protected override ulong AppId => 730;
+        protected override ulong AppId => CsgoService.AppId;
         private RegistryKey _Key = Registry.CurrentUser.OpenSubKey(@"Software\Selveza\730", true);
         protected override RegistryKey Key
         {

@@ -14,7 +14,7 @@ namespace Selveza.ViewModel.Insurgency;
 /// </summary>
 public class ConfigViewModel : BaseConfigViewModel
 {
-    protected override ulong AppId => 222880;
+    protected override ulong AppId => InsurgencyService.AppId;
     protected override RegistryKey Key { get; set; } = Registry.CurrentUser.OpenSubKey("Software\\Selveza\\222880", true);
 
     private int _Refresh = 10;
