@@ -142,4 +142,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

@@ -145,4 +145,3 @@ namespace Selveza.Service
         public byte Client;
     }
 }
-#pragma warning disable CA1416

@@ -53,4 +53,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

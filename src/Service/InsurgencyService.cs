@@ -144,4 +144,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

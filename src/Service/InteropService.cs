@@ -105,4 +105,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

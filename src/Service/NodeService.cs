@@ -33,4 +33,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

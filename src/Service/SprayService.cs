@@ -344,4 +344,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

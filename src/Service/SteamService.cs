@@ -288,4 +288,3 @@ namespace Selveza.Service
         }
     }
 }
-#pragma warning disable CA1416

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Selveza.ViewModel;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 
 namespace Selveza.View
 {
@@ -25,7 +24,7 @@ namespace Selveza.View
         /// </summary>
         private void TextChanged(object sender, TextChangedEventArgs e)
         {
-            ((e.Source as TextBox) as TextBoxBase).ScrollToEnd();
+            (e.Source as TextBox).ScrollToEnd();
         }
     }
 }

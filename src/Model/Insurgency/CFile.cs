@@ -39,7 +39,7 @@ public class CFile : BaseFile
 		Items = new OptimizedObservableCollection<BaseFile>();
 		// CheckDir gets each subfolder's path below GamePath, so FullPath must lie inside the game
 		// folder. All children arrive with one Reset notification.
-		base.Items.AddRange(Directory.EnumerateFiles(FullPath).Where((string x) => CheckFile(x)).Select((string x) => new CFile(x, this))
-			.Concat(Directory.EnumerateDirectories(FullPath).Where((string x) => CheckDir(x.Substring(GamePath.Length).Trim(Path.DirectorySeparatorChar))).Select((string x) => new CFile(x, this, readDir: true))), NotifyCollectionChangedAction.Reset);
+		Items.AddRange(Directory.EnumerateFiles(FullPath).Where(x => CheckFile(x)).Select(x => new CFile(x, this))
+			.Concat(Directory.EnumerateDirectories(FullPath).Where(x => CheckDir(x.Substring(GamePath.Length).Trim(Path.DirectorySeparatorChar))).Select(x => new CFile(x, this, true))), NotifyCollectionChangedAction.Reset);
 	}
 }

@@ -350,18 +350,18 @@ namespace Selveza.ViewModel.Core
             }
             UpdaterInterval = UpdaterIntervals.FirstOrDefault(x => x.Value == interval);
             // Clamped to 1..100 to match the Concurrencies choices; e.g. a stored 500 becomes 100.
-            Concurrency = Math.Max(1, Math.Min(100, Convert.ToInt32(GetValue("Concurrency", AppService.Concurrency))));
-            Timeout = Math.Max(1, Math.Min(100, Convert.ToInt32(GetValue("Timeout", _Timeout))));
-            Proxy = Convert.ToBoolean(GetValue("Proxy", _Proxy));
-            Spray = Convert.ToBoolean(GetValue("Spray", SprayService.Enabled));
-            SprayPath = Convert.ToString(GetValue("SprayPath", SprayService.BasePath));
-            SprayDelay = Math.Max(0, Math.Min(1000, Convert.ToInt32(GetValue("SprayDelay", SprayService.Delay))));
-            FocusOnPutInServer = Convert.ToBoolean(GetValue("FocusOnPutInServer", _FocusOnPutInServer));
-            FocusOnRoundStart = Convert.ToBoolean(GetValue("FocusOnRoundStart", _FocusOnRoundStart));
-            FocusOnRoundEnd = Convert.ToBoolean(GetValue("FocusOnRoundEnd", _FocusOnRoundEnd));
-            FocusOnWinPanelMatch = Convert.ToBoolean(GetValue("FocusOnWinPanelMatch", _FocusOnWinPanelMatch));
+            Concurrency = Math.Max(1, Math.Min(100, GetValue("Concurrency", AppService.Concurrency)));
+            Timeout = Math.Max(1, Math.Min(100, GetValue("Timeout", _Timeout)));
+            Proxy = GetValue("Proxy", _Proxy);
+            Spray = GetValue("Spray", SprayService.Enabled);
+            SprayPath = GetValue("SprayPath", SprayService.BasePath);
+            SprayDelay = Math.Max(0, Math.Min(1000, GetValue("SprayDelay", SprayService.Delay)));
+            FocusOnPutInServer = GetValue("FocusOnPutInServer", _FocusOnPutInServer);
+            FocusOnRoundStart = GetValue("FocusOnRoundStart", _FocusOnRoundStart);
+            FocusOnRoundEnd = GetValue("FocusOnRoundEnd", _FocusOnRoundEnd);
+            FocusOnWinPanelMatch = GetValue("FocusOnWinPanelMatch", _FocusOnWinPanelMatch);
             // The fallback is FocusOnPutInServer's current value, not _FocusOnServerManual.
-            FocusOnServerManual = Convert.ToBoolean(GetValue("FocusOnServerManual", _FocusOnPutInServer));
+            FocusOnServerManual = GetValue("FocusOnServerManual", _FocusOnPutInServer);
         }
     }
 }
