@@ -107,10 +107,10 @@ namespace Selveza.Model
                 }
             }
             client.DefaultRequestHeaders.Range = new RangeHeaderValue(TempSize, TotalSize);
-            using var response2 = await client.GetAsync(fileName, HttpCompletionOption.ResponseHeadersRead, token);
-            response2.EnsureSuccessStatusCode();
+            using var rangeResponse = await client.GetAsync(fileName, HttpCompletionOption.ResponseHeadersRead, token);
+            rangeResponse.EnsureSuccessStatusCode();
             {
-                using var s = await response2.Content.ReadAsStreamAsync();
+                using var s = await rangeResponse.Content.ReadAsStreamAsync();
                 await ProcessDownload(s, new FileStream(filePath, FileMode.Append), token);
             }
         }
@@ -185,11 +185,11 @@ namespace Selveza.Model
         /// <summary>
         /// 下载，最多尝试两次
         /// </summary>
-        /// <param name="client1"></param>
-        /// <param name="client2"></param>
+        /// <param name="client"></param>
+        /// <param name="fallback"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        public async Task Start(HttpClient client1, HttpClient client2, CancellationToken token)
+        public async Task Start(HttpClient client, HttpClient fallback, CancellationToken token)
         {
             string fileName = FilePath + ".bz2";
             // 创建 Selveza 临时目录
@@ -203,14 +203,14 @@ namespace Selveza.Model
                 {
                     if (File.Exists(FullPath))
                     {
-                        await ValidateFile(client1, FullPath, FilePath, token);
+                        await ValidateFile(client, FullPath, FilePath, token);
                         return;
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(FullPath));
                     token.ThrowIfCancellationRequested();
-                    await DownloadFile(client1, fullPath, fileName, token);
+                    await DownloadFile(client, fullPath, fileName, token);
                     token.ThrowIfCancellationRequested();
-                    await ValidateFile(client1, fullPath, fileName, token);
+                    await ValidateFile(client, fullPath, fileName, token);
                     token.ThrowIfCancellationRequested();
                     await Decompress(fullPath, token);
                     break;
@@ -222,7 +222,7 @@ namespace Selveza.Model
                 }
                 catch (HttpRequestException ex)
                 {
-                    client1 = client2;
+                    client = fallback;
                     if (retry)
                     {
                         MainViewModel.Error("下载失败, " + ex.Message);
